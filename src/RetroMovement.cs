@@ -119,7 +119,7 @@ public class RetroMovement : MonoBehaviour
         HandleMovement();
 
         // Interacción (Si está disponible)
-        if (menuController.CurrentMenu == MenuController.MenuState.None)
+        if (menuController.CurrentMenu == MenuController.MenuType.None)
         {
             if (Input.GetKeyDown(victoryKey) || Input.GetKeyDown(KeyCode.JoystickButton0))
             {
