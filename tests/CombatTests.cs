@@ -183,4 +183,26 @@ public class CombatTests
         Play.Type("wait 3", "press Return", "wait 3", "press Return", "wait 3.5");
         Assert.Equal(500 - 7 - 15, Combat.kohakuCurrentHP + Combat.toriCurrentHP);
     }
+
+    [Fact]
+    public void EnemyTargetsOnlyLivingHeroesAndEndsItsTurnWhenNoneIsLeft()
+    {
+        Play.Battle(3);
+        Play.Type("wait 0.1");
+        EnemyController lantern = Play.Enemies()[0];
+        var hits = new System.Collections.Generic.List<(string hero, int damage)>();
+        void Turn(System.Func<string, bool> alive)
+        {
+            Combat.StartCoroutine(lantern.PerformAction(Combat.kohakuAnimator.transform, Combat.toriAnimator.transform,
+                (hero, damage, checkOnly) => { if (!checkOnly) hits.Add((hero, damage)); return !checkOnly || alive(hero); }));
+            Engine.Run(0.3f);
+        }
+        for (int i = 0; i < 6; i++) Turn(hero => hero == "Tori");
+        Assert.Equal(6, hits.Count);
+        Assert.All(hits, h => Assert.Equal("Tori", h.hero));
+        Assert.All(hits, h => Assert.InRange(h.damage, 10, 32));
+        hits.Clear();
+        Turn(hero => false);
+        Assert.Empty(hits);
+    }
 }

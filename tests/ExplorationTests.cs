@@ -224,6 +224,8 @@ public class ExplorationTests
     public void J12_WalkingBringsAnEncounterThatLocksThePlayerSavesAndLoadsCombat()
     {
         Play.NewGame();
+        Play.Type("wait 31");
+        Assert.False(Play.Find<EncounterSystem>().IsEncounterActive);
         Play.WalkUntilEncounter();
         Vector3 at = Player.position;
         Assert.Equal(at.x, PlayerPrefs.GetFloat("PlayerPosX"));
@@ -278,8 +280,9 @@ public class ExplorationTests
         Assert.Contains("ToriHP: \"HP 50/200\"", Play.Screen());
 
         GameSession.ExitToTitle("TitleScreen");
-        Play.Type("wait 0.2", "press Return", "press Return", "wait 0.2");
+        Play.Type("wait 0.2", "press Return");
         Assert.Equal(5, InventoryManager.Instance.hpPotions);
+        Play.Type("press Return", "wait 0.2");
         Assert.Equal(3, InventoryManager.Instance.revivePotions);
         Assert.Equal("Idle", Play.Obj("Chest").GetComponent<Animator>().state);
         Assert.Equal(Scenes.InteractLayer, Play.Obj("Chest").layer);
