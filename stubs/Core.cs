@@ -74,7 +74,6 @@ namespace UnityEngine
             foreach (Type t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !isAsset && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -149,7 +148,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -162,7 +160,7 @@ namespace UnityEngine
         public void CancelInvoke(string methodName) => Engine.invokes.RemoveAll(i => i.owner == this && i.method == methodName);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform parentTransform;
         internal List<Transform> children = new List<Transform>();
@@ -185,8 +183,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform p) => parent = p;
-
         /// <summary>Takes a parent keeping the local values, as a cloned child does.</summary>
         internal void Adopt(Transform p)
         {
@@ -195,9 +191,6 @@ namespace UnityEngine
             p?.children.Add(this);
         }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 position
         {
@@ -213,7 +206,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void LookAt(Vector3 worldPosition)
         {
