@@ -22,7 +22,6 @@ namespace UnityEngine
     {
         internal string sceneName;
         public bool allowSceneActivation = true;
-        public bool isDone { get; internal set; }
     }
 }
 
