@@ -371,10 +371,9 @@ public class InventoryManager : MonoBehaviour
     // ============================================================
     private void LoadPotions()
     {
-        // While "NewGameStarted" is 1, every load resets the stock to the initial counts and
-        // overwrites the saved values; this method never clears the flag, so that reset repeats on
-        // every load.
-        if (PlayerPrefs.GetInt("NewGameStarted", 0) == 1)
+        // While "NewGameStarted" is 1 and no count has been saved since New Game cleared the save,
+        // the stock starts from the initial counts; later loads keep what was saved since then.
+        if (PlayerPrefs.GetInt("NewGameStarted", 0) == 1 && !PlayerPrefs.HasKey("HealPotions"))
         {
             PlayerPrefs.DeleteKey("HealPotions"); PlayerPrefs.DeleteKey("RevivePotions");
             _hpPotions = initialHPPotions; _revivePotions = initialRevivePotions;

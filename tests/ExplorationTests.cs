@@ -195,6 +195,7 @@ public class ExplorationTests
         Assert.Contains("Scene: Exploration", Play.Screen());
         Assert.Equal(0f, Player.position.x, 3);
         Assert.Equal(1f, Time.timeScale);
+        Assert.Equal(9, InventoryManager.Instance.hpPotions + InventoryManager.Instance.revivePotions);
         Assert.False(Play.Obj("SakuraFlask").activeSelf);
         Play.Type("hold D 0.9", "wait 0.3");
         Assert.DoesNotContain("PickUpText", Play.Screen());
@@ -292,11 +293,11 @@ public class ExplorationTests
     }
 
     [Fact]
-    public void LoadPotionsResetsOnlyWhileNewGameStartedIsSet()
+    public void LoadPotionsResetsOnlyWhileNoCountIsSavedSinceNewGame()
     {
-        Play.Begin("Exploration", savedBefore: () => { PlayerPrefs.SetInt("HealPotions", 9); PlayerPrefs.SetInt("RevivePotions", 1); });
+        Play.Begin("Exploration", savedBefore: () => { PlayerPrefs.SetInt("HealPotions", 9); PlayerPrefs.SetInt("RevivePotions", 1); PlayerPrefs.SetInt("NewGameStarted", 1); });
         Assert.Equal((9, 1), (InventoryManager.Instance.hpPotions, InventoryManager.Instance.revivePotions));
-        Play.Begin("Exploration", savedBefore: () => { PlayerPrefs.SetInt("HealPotions", 9); PlayerPrefs.SetInt("NewGameStarted", 1); });
+        Play.Begin("Exploration", savedBefore: () => PlayerPrefs.SetInt("NewGameStarted", 1));
         Assert.Equal((5, 3), (InventoryManager.Instance.hpPotions, InventoryManager.Instance.revivePotions));
         Assert.Equal(5, PlayerPrefs.GetInt("HealPotions"));
     }
