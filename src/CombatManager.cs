@@ -928,6 +928,7 @@ public class CombatManager : MonoBehaviour
         else
         {
             Debug.Log($"=== ALL PLAYERS DONE, ENEMY TURN ===");
+            currentPlayerIndex = 0; // Resetear para que el índice no quede fuera de playerOrder durante el enemy turn
             StartCoroutine(EnemyTurn());
         }
     }
@@ -1818,8 +1819,6 @@ public class CombatManager : MonoBehaviour
             yield break;
         }
 
-        UpdateUIScales();
-
         // Procesar buffs
         if (kohakuBuffTurns > 0)
         {
@@ -1909,6 +1908,7 @@ public class CombatManager : MonoBehaviour
         // The hero taking the turn gets white name and SP text, which also repairs the grey left
         // on a hero revived earlier.
         ResetCharacterUI(currentPlayer);
+        UpdateUIScales();
         
         commandMenu.SetActive(true);
         currentCommandIndex = 0;

@@ -411,8 +411,8 @@ public class InventoryManager : MonoBehaviour
             if (promptTextClosed != null) promptTextClosed.gameObject.SetActive(!isPlayerMoving);
             if (promptTextOpen != null) promptTextOpen.gameObject.SetActive(false);
             
-            if (!isPlayerMoving && promptInventory != null) 
-                promptInventory.gameObject.SetActive(true);
+            if (promptInventory != null) 
+                promptInventory.gameObject.SetActive(!isPlayerMoving);
                 
             PlaySound(closeInventorySound);
         }

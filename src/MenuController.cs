@@ -40,6 +40,7 @@ public class MenuController : MonoBehaviour
     private float lastInputTime;
     private bool isNearYuta = false;
     private bool isControlsPanelOpen = false; // <--- ESTADO DEL PANEL
+    private bool isConfirming = false; // Un confirm en curso ignora los siguientes
 
     public enum MenuType { None, Pause, Victory }
     public MenuType CurrentMenu => currentMenu;
@@ -122,7 +123,7 @@ public class MenuController : MonoBehaviour
         // reset lastInputTime.
         if (Time.unscaledTime - lastInputTime > inputCooldown)
         {
-            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.JoystickButton0))
+            if (!isConfirming && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.JoystickButton0)))
             {
                 StartCoroutine(ConfirmAndExecute());
             }
@@ -252,6 +253,7 @@ public class MenuController : MonoBehaviour
     /// </summary>
     IEnumerator ConfirmAndExecute()
     {
+        isConfirming = true;
         PlaySound(confirmSound);
         // Realtime wait, because timeScale is 0 while a menu is open.
         yield return new WaitForSecondsRealtime(0.1f);
@@ -278,6 +280,7 @@ public class MenuController : MonoBehaviour
                 // No ejecutamos acción, sino que abrimos el panel
                 // Aseguramos que el juego siga pausado
                 Time.timeScale = 0f;
+                isConfirming = false;
                 OpenControlsPanel();
                 // yield break para no ejecutar nada más abajo
                 yield break; 
@@ -310,6 +313,7 @@ public class MenuController : MonoBehaviour
         {
             // Si no hay acción, aseguramos que el tiempo no se rompa
             Time.timeScale = 1f; 
+            isConfirming = false;
         }
     }
 

@@ -232,7 +232,7 @@ public class RetroMovement : MonoBehaviour
             if (cameraManager.CurrentCameraIndex != lastCameraIndex)
             {
                 // Cambió la cámara
-                if (lastWorldMoveDirection.magnitude > 0.1f)
+                if (wasMoving && lastWorldMoveDirection.magnitude > 0.1f)
                 {
                     // Mantener la dirección del mundo anterior temporalmente
                     isAdaptingControls = true;
@@ -489,11 +489,12 @@ public class RetroMovement : MonoBehaviour
     }
 
     /// <summary>
-    /// Sets the lock with no timer. A still-running AttackSequence or InteractRoutine clears it
-    /// when it ends. Pending triggers are reset so Break or Interact does not fire afterwards.
+    /// Sets the lock with no timer and stops a still-running AttackSequence or InteractRoutine, so
+    /// neither clears it. Pending triggers are reset so Break or Interact does not fire afterwards.
     /// </summary>
     public void ForceStopForEncounter()
     {
+        StopAllCoroutines();
         isActionLocked = true;
         StopDustEffect();
         if (animator != null)

@@ -42,7 +42,9 @@ public class CombatTests
         Assert.Contains("Portrait: [toriPortrait]", Play.Screen());
         Play.Type("press D", "press Return");
         Assert.Contains("ToriSP: \"SP 13/15\"", Play.Screen());
-        Play.Type("wait 7");
+        Play.Type("wait 3.2", "press H");
+        Assert.Contains("KohakuSkillHelp", Play.Screen());
+        Play.Type("press H", "wait 3.3");
         Assert.Contains("Portrait: [kohakuPortrait]", Play.Screen());
 
         Play.Type("press H");

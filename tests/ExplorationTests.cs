@@ -237,6 +237,13 @@ public class ExplorationTests
         Assert.Contains("Scene: Exploration", Play.Screen());
         Play.Type("wait 1");
         Assert.Contains("Scene: Combat", Play.Screen());
+
+        // An encounter during a break keeps the lock after the break ends.
+        Play.NewGame();
+        Play.Type("hold D 3.2", "wait 0.2", "press Q");
+        Play.Find<RetroMovement>().ForceStopForEncounter();
+        Play.Type("wait 1", "hold D 0.3");
+        Assert.Equal(9.6f, Player.position.x, 1);
     }
 
     [Fact]
