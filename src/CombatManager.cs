@@ -452,7 +452,7 @@ public class CombatManager : MonoBehaviour
         {
             // Joystick1Button0 through Joystick1Button19 are consecutive KeyCode values, so adding
             // i walks all twenty buttons.
-            if (Input.GetKeyDown((KeyCode)((int)KeyCode.Joystick1Button0 + i)))
+            if (Input.GetKeyDown(KeyCode.Joystick1Button0 + i))
                 return InputMethod.Controller;
         }
 

@@ -499,11 +499,11 @@ public class InventoryManager : MonoBehaviour
 
         bool onController = false;
 
-        for (int code = 350; code < 370; code++)
+        for (KeyCode code = KeyCode.Joystick1Button0; code <= KeyCode.Joystick1Button19; code++)
         {
-            // Joystick key codes in this range cover button presses from any connected pad; the
-            // loop stops at the first held button, so one is enough to mark controller input.
-            if (Input.GetKey((KeyCode)code))
+            // These key codes cover the first pad's twenty buttons; the loop stops at the first
+            // held button, so one is enough to mark controller input.
+            if (Input.GetKey(code))
             {
                 onController = true;
                 break;
