@@ -367,7 +367,7 @@ public class InventoryManager : MonoBehaviour
     }
 
     // ============================================================
-    // PersistenciA
+    // PERSISTENCIA
     // ============================================================
     private void LoadPotions()
     {
