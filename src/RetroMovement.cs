@@ -263,10 +263,8 @@ public class RetroMovement : MonoBehaviour
         // Movimiento
         Vector3 finalVelocity = worldMoveDirection * moveSpeed;
 
-        Vector3 finalPos = transform.position + finalVelocity * Time.deltaTime;
-        // Moving through the CharacterController keeps collisions. The delta is just velocity
-        // times deltaTime.
-        controller.Move(finalPos - transform.position);
+        // Moving through the CharacterController keeps collisions.
+        controller.Move(finalVelocity * Time.deltaTime);
 
         // Fijación Y
         Vector3 currentPos = transform.position;
